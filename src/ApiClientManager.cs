@@ -116,7 +116,7 @@ namespace RaldaNo.WebApiDataProviderClient
                 GetByName(clientName) ?? throw new InvalidOperationException($"Could not register API client {clientName} as the link is Disabled") : 
                 GetOrRegister(
                     clientName,
-                    dp => dp.Initialize(apiKey: apiLink.ApiKey, baseUrl: apiLink.BaseUrl),
+                    dp => dp.Initialize(null, apiKey: apiLink.ApiKey, serviceUrl: apiLink.BaseUrl),
                     maxConcurrentRequests);
         }
 

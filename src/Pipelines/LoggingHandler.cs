@@ -19,7 +19,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
 
         #endregion
 
-        public LoggingHandler(ILogWrapper logger)
+        public LoggingHandler(ILogWrapper logger = null)
         {
             // When no logger is given, a log wrapper named after LoggingHandler is used.
             m_Log = logger ?? LogWrapperManager.GetLogWrapper(MethodBase.GetCurrentMethod().DeclaringType);
