@@ -477,12 +477,12 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> DeleteAsync(Uri requestUri, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.DeleteAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.DeleteAsync(requestUri, cancellationToken));
+			return m_Semaphore == null ? HttpClient.DeleteAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.DeleteAsync(requestUri, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> DeleteAsync(string requestUri, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.DeleteAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.DeleteAsync(requestUri, cancellationToken));
+			return m_Semaphore == null ? HttpClient.DeleteAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.DeleteAsync(requestUri, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> DeleteAsync(string requestUri)
@@ -507,12 +507,12 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> GetAsync(string requestUri, HttpCompletionOption completionOption, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, completionOption, cancellationToken));
+			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, completionOption, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> GetAsync(string requestUri, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, cancellationToken));
+			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> GetAsync(Uri requestUri)
@@ -527,12 +527,12 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> GetAsync(Uri requestUri, HttpCompletionOption completionOption, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, completionOption, cancellationToken));
+			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, completionOption, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> GetAsync(Uri requestUri, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, cancellationToken));
+			return m_Semaphore == null ? HttpClient.GetAsync(requestUri, cancellationToken) : ExecuteConcurrent(() => HttpClient.GetAsync(requestUri, cancellationToken), cancellationToken);
 		}
 
 		public Task<byte[]> GetByteArrayAsync(string requestUri)
@@ -572,7 +572,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, content, cancellationToken));
+			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, content, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PostAsync(Uri requestUri, HttpContent content)
@@ -582,7 +582,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> PostAsync(Uri requestUri, HttpContent content, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, content, cancellationToken));
+			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, content, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PutAsync(string requestUri, HttpContent content)
@@ -592,7 +592,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> PutAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.PutAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PutAsync(requestUri, content, cancellationToken));
+			return m_Semaphore == null ? HttpClient.PutAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PutAsync(requestUri, content, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PutAsync(Uri requestUri, HttpContent content)
@@ -602,7 +602,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> PutAsync(Uri requestUri, HttpContent content, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.PutAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PutAsync(requestUri, content, cancellationToken));
+			return m_Semaphore == null ? HttpClient.PutAsync(requestUri, content, cancellationToken) : ExecuteConcurrent(() => HttpClient.PutAsync(requestUri, content, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
@@ -617,12 +617,12 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption completionOption, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.SendAsync(request, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.SendAsync(request, completionOption, cancellationToken));
+			return m_Semaphore == null ? HttpClient.SendAsync(request, completionOption, cancellationToken) : ExecuteConcurrent(() => HttpClient.SendAsync(request, completionOption, cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 		{
-			return m_Semaphore == null ? HttpClient.SendAsync(request, cancellationToken) : ExecuteConcurrent(() => HttpClient.SendAsync(request, cancellationToken));
+			return m_Semaphore == null ? HttpClient.SendAsync(request, cancellationToken) : ExecuteConcurrent(() => HttpClient.SendAsync(request, cancellationToken), cancellationToken);
 		}
 		#endregion Member implementation
 
@@ -636,35 +636,35 @@ namespace RaldaNo.WebApiDataProviderClient
 		{
 			if (DataFormatter == null)
 			{
-				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, m_EmptyData, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, m_EmptyData, cancellationToken));
+				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, m_EmptyData, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, m_EmptyData, cancellationToken), cancellationToken);
 			}
-			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, m_EmptyData, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, m_EmptyData, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken));
+			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, m_EmptyData, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, m_EmptyData, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PostAsync<T>(string requestUri, T value, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			if (DataFormatter == null)
-				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken));
-			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken));
+				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken), cancellationToken);
+			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PostAsync<T>(Uri requestUri, T value, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			if (DataFormatter == null)
-				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken));
-			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken));
+				return m_Semaphore == null ? HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsJsonAsync(HttpClient, requestUri, value, cancellationToken), cancellationToken);
+			return m_Semaphore == null ? HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken) : ExecuteConcurrent(() => HttpClientExtensions.PostAsync(HttpClient, requestUri, value, DataFormatter, DataFormatter.SupportedMediaTypes.FirstOrDefault(), cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PostAsync(string requestUri, string value, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			// The string is sent as-is with StringContent's default text/plain UTF-8 content type,
 			// not serialized by the formatter.
-			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken));
+			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken), cancellationToken);
 		}
 
 		public Task<HttpResponseMessage> PostAsync(Uri requestUri, string value, CancellationToken cancellationToken = default(CancellationToken))
 		{
-			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken));
+			return m_Semaphore == null ? HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken) : ExecuteConcurrent(() => HttpClient.PostAsync(requestUri, new StringContent(value), cancellationToken), cancellationToken);
 		}
 		#endregion
 
