@@ -10,6 +10,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
     using System.Net.Http;
     using System.Net.Security;
     using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
     using log4net;
     using log4net.Appender;
@@ -59,31 +60,35 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
             Assert.Equal(HttpStatusCode.ServiceUnavailable, noServer.StatusCode);
         }
 
+        /// <summary>
+        /// Answers the first request with the given status and later ones with 200.
+        /// </summary>
+        private static Task<LoopbackServer> StartFailingOnce(int status)
+        {
+            var requests = 0;
+            return LoopbackServer.StartAsync(context =>
+            {
+                context.Response.StatusCode = Interlocked.Increment(ref requests) == 1 ? status : 200;
+                return Task.CompletedTask;
+            });
+        }
+
         [Fact]
         public async Task RetryHandler_RetriesAfterA429()
         {
-            var requests = 0;
-            await using var server = await LoopbackServer.StartAsync(context =>
-            {
-                context.Response.StatusCode = ++requests == 1 ? 429 : 200;
-                return Task.CompletedTask;
-            });
+            await using var server = await StartFailingOnce(429);
+            var counter = new CountingHandler();
 
-            var response = await HttpClientFactory.Create(new RetryHandler()).GetAsync(server.Url);
+            var response = await HttpClientFactory.Create(new RetryHandler(), counter).GetAsync(server.Url);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal(2, requests);
+            Assert.Equal(2, counter.Calls);
         }
 
         [Fact]
         public async Task RetryHandler_RetriesAtOnceOnAMatchingPredicate_AndStopsNetworkErrorsAfterRetryCount()
         {
-            var requests = 0;
-            await using var server = await LoopbackServer.StartAsync(context =>
-            {
-                context.Response.StatusCode = ++requests == 1 ? 500 : 200;
-                return Task.CompletedTask;
-            });
+            await using var server = await StartFailingOnce(500);
             var counter = new CountingHandler();
 
             var response = await HttpClientFactory.Create(new RetryHandler(status => status == HttpStatusCode.InternalServerError)).GetAsync(server.Url);
