@@ -17,8 +17,8 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
     {
         /// <summary>
         /// POST /api/token issues t1, t2, ... for user "ann", password "pw" and APIKey "key", fails
-        /// with 500 for password "down" and with 401 otherwise. /expired refuses token t1; any
-        /// other path answers the Authorization header it got.
+        /// with 500 for password "down" and with 401 otherwise. /expired refuses token t1 and
+        /// /forbidden every token; any other path answers the Authorization header it got.
         /// </summary>
         private static Task<LoopbackServer> StartTokenServer()
         {
@@ -33,7 +33,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
                     return;
                 }
                 var authorization = context.Request.Headers.Authorization.ToString();
-                context.Response.StatusCode = context.Request.Path == "/expired" && authorization == "Bearer t1" ? 401 : 200;
+                context.Response.StatusCode = context.Request.Path == "/forbidden" || context.Request.Path == "/expired" && authorization == "Bearer t1" ? 401 : 200;
                 await context.Response.WriteAsync(authorization);
             });
         }
@@ -59,11 +59,12 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
         }
 
         [Fact]
-        public async Task AuthorizationHandler_FetchesANewTokenAfterA401_AndRefusesBadCredentials()
+        public async Task AuthorizationHandler_FetchesANewTokenAfterA401_ButAnswersASecond401_AndRefusesBadCredentials()
         {
             await using var server = await StartTokenServer();
 
             Assert.Equal("Bearer t2", await AuthorizedClient(server.Url, "pw").GetStringAsync("expired"));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await AuthorizedClient(server.Url, "pw").GetAsync("forbidden").WaitAsync(System.TimeSpan.FromSeconds(10))).StatusCode);
             var error = await Assert.ThrowsAsync<WebException>(() => AuthorizedClient(server.Url, "wrong").GetStringAsync("api/users"));
             Assert.Equal("401. Unauthorized. Please enter valid credentials", error.Message);
         }

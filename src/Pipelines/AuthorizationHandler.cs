@@ -2,9 +2,9 @@
  * Message handler that puts a bearer token on each outgoing request. It fetches the token lazily
  * by posting the credentials as JSON through its own HttpClient, which sends a JSON Accept header
  * and an APIKey header. It caches the token until a response comes back 401 Unauthorized, then
- * marks the token expired and loops to fetch a new one and send the same request again. Any
- * non-401 response ends the loop and is returned. The token and expiry flag belong to each handler
- * instance.
+ * marks the token expired and loops to fetch a new one and send the same request again, once. Any
+ * non-401 response, or a second 401, ends the loop and is returned. The token and expiry flag
+ * belong to each handler instance.
  */
 namespace RaldaNo.WebApiDataProviderClient.Pipelines
 {
@@ -49,13 +49,14 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             HttpResponseMessage response;
+            var resent = false;
             while (true)
             {
                 if (this.m_IsExpired)
                 {
                     m_Log.Error("Token is expired or no more valid. Re-requesting new token ...");
 
-                    var authResponse = await this.m_Client.PostAsync(
+                    using var authResponse = await this.m_Client.PostAsync(
                             this.m_Settings.PathAndQuery,
                             new StringContent(JsonConvert.SerializeObject(this.m_UserCredentials), Encoding.UTF8, "application/json"),
                             cancellationToken)
@@ -89,13 +90,15 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", this.m_Token);
                 response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
-                if (response.StatusCode != HttpStatusCode.Unauthorized)
+                if (response.StatusCode != HttpStatusCode.Unauthorized || resent)
                 {
                     break;
                 }
 
                 m_Log.Error("401 Unauthorized.");
                 this.m_IsExpired = true;
+                resent = true;
+                response.Dispose();
             }
 
             return response;
