@@ -61,7 +61,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
         }
 
         /// <summary>
-        /// Answers the first request with the given status and later ones with 200.
+        /// Answers the first request with the given status and later ones with 200, each with a body.
         /// </summary>
         private static Task<LoopbackServer> StartFailingOnce(int status)
         {
@@ -69,7 +69,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
             return LoopbackServer.StartAsync(context =>
             {
                 context.Response.StatusCode = Interlocked.Increment(ref requests) == 1 ? status : 200;
-                return Task.CompletedTask;
+                return context.Response.WriteAsync("answer");
             });
         }
 
@@ -86,15 +86,21 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
         }
 
         [Fact]
-        public async Task RetryHandler_RetriesAtOnceOnAMatchingPredicate_AndStopsNetworkErrorsAfterRetryCount()
+        public async Task RetryHandler_RetriesAtOnceOnAMatchingPredicate_AndStopsPredicatesAndNetworkErrorsAfterRetryCount()
         {
             await using var server = await StartFailingOnce(500);
+            await using var statuses = await LoopbackServer.StartAsync(Statuses);
             var counter = new CountingHandler();
+            var predicateCounter = new CountingHandler();
 
-            var response = await HttpClientFactory.Create(new RetryHandler(status => status == HttpStatusCode.InternalServerError)).GetAsync(server.Url);
+            // With one connection the retry goes out only once the refused response is released.
+            var response = await HttpClientFactory.Create(new HttpClientHandler { MaxConnectionsPerServer = 1 }, new RetryHandler(status => status == HttpStatusCode.InternalServerError)).GetAsync(server.Url).WaitAsync(System.TimeSpan.FromSeconds(10));
+            var notFound = await HttpClientFactory.Create(new RetryHandler(status => status == HttpStatusCode.NotFound) { RetryCount = 3 }, predicateCounter).GetAsync(statuses.Url).WaitAsync(System.TimeSpan.FromSeconds(10));
             await Assert.ThrowsAsync<HttpRequestException>(() => HttpClientFactory.Create(new RetryHandler { RetryCount = 2 }, counter).GetAsync(LoopbackServer.ClosedUrl()));
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, notFound.StatusCode);
+            Assert.Equal(3, predicateCounter.Calls);
             Assert.Equal(2, counter.Calls);
         }
 

@@ -35,7 +35,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,
                                                                      CancellationToken cancellationToken)
         {
-            // Only network errors are counted against RetryCount.
+            // Network errors and matching predicates are counted against RetryCount.
             int retries = 0;
 
             while (true)
@@ -52,6 +52,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                     if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
                     {   // wait a few seconds if we get a 503 - server is overloaded
                         m_Log.Warn("503 Service Unavailable. Retry in 5 seconds");
+                        response.Dispose();
                         await Task.Delay(5000, cancellationToken).ConfigureAwait(false);
                         continue;
                     }
@@ -61,12 +62,13 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                     {
                         // wait a the server needs some relief
                         m_Log.Warn("429 Too many requests. Retry in 1 seconds");
+                        response.Dispose();
                         await Task.Delay(1000, cancellationToken).ConfigureAwait(false);
                         continue;
                     }
 
-                    // A predicate that matches retries immediately, with no delay and no count.
-                    // Any other status is returned as it is.
+                    // A predicate that matches retries immediately, with no delay, until RetryCount
+                    // attempts have been made. Any other status is returned as it is.
                     if (m_RetryPredicates != null)
                     {
                         var retry = false;
@@ -79,8 +81,11 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                             }
                         }
 
-                        if (retry)
+                        if (retry && ++retries < RetryCount)
+                        {
+                            response.Dispose();
                             continue;
+                        }
                     }
                     return response;
                 }
