@@ -94,18 +94,19 @@ namespace RaldaNo.WebApiDataProviderClient
 
 					// Use new pipelines
 					// HttpClientFactory create HttpMessageHandler that contains a list of delegatung handlers that will be chained before finally sending a request over the network.  
-					m_HttpClient = HttpClientFactory.Create(new LoggingHandler(), new ErrorProcessingHandler("Unhandled exception"), new ResponseDecompressionHandler(), new RetryHandler());
+					HttpClient httpClient = HttpClientFactory.Create(new LoggingHandler(), new ErrorProcessingHandler("Unhandled exception"), new ResponseDecompressionHandler(), new RetryHandler());
 					// An empty ServiceUrl leaves BaseAddress null, so callers must then pass
 					// absolute request URIs, and the service point limit is skipped.
 					if (!string.IsNullOrEmpty(ServiceUrl))
-						m_HttpClient.BaseAddress = new Uri(ServiceUrl);
-					RefreshDefaultAcceptHeader();
+						httpClient.BaseAddress = new Uri(ServiceUrl);
+					RefreshDefaultAcceptHeader(httpClient);
 					foreach (KeyValuePair<string, string> dp in DefaultHeaders)
 					{
-						m_HttpClient.DefaultRequestHeaders.TryAddWithoutValidation(dp.Key, dp.Value);
+						httpClient.DefaultRequestHeaders.TryAddWithoutValidation(dp.Key, dp.Value);
 					}
 
-					SetUpServicePoint(m_HttpClient.BaseAddress, m_MaxConcurrentRequests);
+					SetUpServicePoint(httpClient.BaseAddress, m_MaxConcurrentRequests);
+					m_HttpClient = httpClient;
 					return m_HttpClient;
 				}
 			}
@@ -213,8 +214,9 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		/// <summary>
 		/// Replacing m_Semaphore does not affect requests already waiting on the old one; they
-		/// finish and release the old instance. A null url would set ServiceUrl to null and then
-		/// fail in new Uri when a client exists.
+		/// finish and release the old instance. A null url keeps ServiceUrl. A client that has
+		/// already sent requests cannot change its BaseAddress, so it is likewise left to the
+		/// requests it has and a new one is built from ServiceUrl on next use.
 		/// </summary>
 		public void UpdateClient(string url = null, int? maxConcurrentRequests = null)
 		{
@@ -224,11 +226,20 @@ namespace RaldaNo.WebApiDataProviderClient
 				m_Semaphore = m_MaxConcurrentRequests > 0 ? new SemaphoreSlim(m_MaxConcurrentRequests) : null;
 			}
 
+			if (url == null)
+				return;
 			ServiceUrl = url;
 			if (m_HttpClient != null)
 			{
-				m_HttpClient.BaseAddress = new Uri(url);
-				SetUpServicePoint(m_HttpClient.BaseAddress, m_MaxConcurrentRequests);
+				try
+				{
+					m_HttpClient.BaseAddress = new Uri(url);
+				}
+				catch (InvalidOperationException)
+				{
+					m_HttpClient = null;
+				}
+				SetUpServicePoint(new Uri(url), m_MaxConcurrentRequests);
 			}
 		}
 
@@ -236,20 +247,21 @@ namespace RaldaNo.WebApiDataProviderClient
 		/// Accept always mirrors the current formatter, or JSON when there is none. It is cleared
 		/// first so switching formatters does not pile up media types.
 		/// </summary>
-		private void RefreshDefaultAcceptHeader()
+		private void RefreshDefaultAcceptHeader(HttpClient httpClient = null)
 		{
-			if (m_HttpClient == null)
+			httpClient = httpClient ?? m_HttpClient;
+			if (httpClient == null)
 				return;
-			m_HttpClient.DefaultRequestHeaders.Accept.Clear();
+			httpClient.DefaultRequestHeaders.Accept.Clear();
 			if (DataFormatter == null)
 			{
-				m_HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(JsonMediaTypeFormatter.DefaultMediaType.MediaType));
+				httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(JsonMediaTypeFormatter.DefaultMediaType.MediaType));
 			}
 			else
 			{
 				foreach (MediaTypeHeaderValue dp in DataFormatter.SupportedMediaTypes)
 				{
-					m_HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(dp.MediaType));
+					httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(dp.MediaType));
 				}
 			}
 		}
@@ -694,7 +706,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("PostDataAndReadAsync had been cancelled");
 				return default(TR);
@@ -730,7 +742,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("PostDataAndReadAsync had been cancelled");
 				return default(TR);
@@ -761,11 +773,11 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("PostDataAndReadByteArrayAsync had been cancelled");
-				// Cancelled and timed-out calls return null, so callers cannot tell them apart
-				// from a missing body.
+				// Cancelled calls return null, so callers cannot tell them apart from a missing
+				// body; a time-out is thrown.
 				return null;
 			}
 			catch (Exception ex)
@@ -794,7 +806,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("PostDataAndReadStringAsync had been cancelled");
 				return null;
@@ -823,7 +835,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					return response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent;
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("PostDataSync had been cancelled");
 				return false;
@@ -862,7 +874,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("GetDataAsync had been cancelled");
 				return default(T);
@@ -898,7 +910,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("GetByteArrayAsync had been cancelled");
 				return null;
@@ -933,7 +945,7 @@ namespace RaldaNo.WebApiDataProviderClient
 					}
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				m_Log.Debug("GetStringAsync had been cancelled");
 				return null;

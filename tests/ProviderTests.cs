@@ -88,6 +88,14 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
             Assert.Equal("application/xml, text/xml|key6", await provider.GetDataAsync<string>("data"));
             Assert.Equal(new[] { "loopback" }, provider.GetAllHeaders(await provider.GetAsync("data"))["X-Server"]);
             Assert.Null(provider.GetAllHeaders(null));
+
+            // Concurrent first requests on fresh providers all go out fully set up.
+            for (var i = 0; i < 1000; i++)
+            {
+                using var fresh = new ApiClientDataProvider();
+                fresh.Initialize(null, new XmlMediaTypeFormatter(), "key6", server.Url);
+                Assert.All(await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => fresh.GetDataAsync<string>("data")))), answer => Assert.Equal("application/xml, text/xml|key6", answer));
+            }
         }
 
         [Fact]
@@ -105,6 +113,22 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
                 new KeyValuePair<string, string>("Accept", "text/plain"),
                 new KeyValuePair<string, string>("", "value"),
                 new KeyValuePair<string, string>("X-Empty", "")));
+        }
+
+        [Fact]
+        public async Task UpdateClient_KeepsTheUrlWhenOnlyTheCapChanges_AndMovesAUsedProviderToANewUrl()
+        {
+            RequestDelegate Answer(string name) => context => context.Response.WriteAsync(name + context.Request.Headers["ApiKey"]);
+            await using var first = await LoopbackServer.StartAsync(Answer("first"));
+            await using var second = await LoopbackServer.StartAsync(Answer("second"));
+            using var provider = new ApiClientDataProvider();
+            provider.Initialize(null, apiKey: "key", serviceUrl: first.Url);
+
+            Assert.Equal("firstkey", await provider.GetStringAsync("name", CancellationToken.None));
+            provider.UpdateClient(maxConcurrentRequests: 2);
+            Assert.Equal("firstkey", await provider.GetStringAsync("name", CancellationToken.None));
+            provider.UpdateClient(second.Url);
+            Assert.Equal("secondkey", await provider.GetStringAsync("name", CancellationToken.None));
         }
 
         /// <summary>
@@ -156,7 +180,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
             using var provider = Provider(server.Url, 3);
             provider.HttpClient.Timeout = TimeSpan.FromMilliseconds(1000);
 
-            Assert.Null(await provider.GetDataAsync<string>("slow"));
+            await Assert.ThrowsAsync<TaskCanceledException>(() => provider.GetDataAsync<string>("slow"));
 
             Assert.Equal(1, await probe.MostInFlightOf(provider, 3));
             Assert.InRange(await probe.MostInFlightOf(provider, 3), 2, 3);
