@@ -46,12 +46,24 @@ namespace RaldaNo.WebApiDataProviderClient
 
         private ApiClientManager() { }
 
-        public bool IsRegistered(string name) => RegisteredClients.ContainsKey(name);
+        public bool IsRegistered(string name)
+        {
+            lock (m_RegisterLocker)
+            {
+                return RegisteredClients.ContainsKey(name);
+            }
+        }
 
         /// <summary>
         /// Returns null for an unknown name, which the ApiLink overload relies on before it throws.
         /// </summary>
-        public ApiClientDataProvider GetByName(string name) => RegisteredClients.ContainsKey(name) ? RegisteredClients[name] : null;
+        public ApiClientDataProvider GetByName(string name)
+        {
+            lock (m_RegisterLocker)
+            {
+                return RegisteredClients.ContainsKey(name) ? RegisteredClients[name] : null;
+            }
+        }
 
         /// <summary>
         /// configureOnCreate runs on a newly created provider, and runs on an existing one only
@@ -63,9 +75,9 @@ namespace RaldaNo.WebApiDataProviderClient
             int maxConcurrentRequests = -1,
             bool force = false)
         {
-            if (RegisteredClients.ContainsKey(clientName))
+            var dp = GetByName(clientName);
+            if (dp != null)
             {
-                var dp = RegisteredClients[clientName];
                 if (force && configureOnCreate != null)
                 {
                     configureOnCreate.Invoke(dp);

@@ -25,6 +25,31 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
         }
 
         [Fact]
+        public async Task LookUps_WhileAnotherThreadRegistersAndUnregisters_NeitherThrowNorHang()
+        {
+            var manager = ApiClientManager.Instance;
+            var churn = Task.Run(() =>
+            {
+                for (var i = 0; i < 20000; i++)
+                {
+                    manager.GetOrRegister("churn", _ => { });
+                    manager.Unregister("churn");
+                }
+            });
+            var lookUps = Task.Run(() =>
+            {
+                while (!churn.IsCompleted)
+                {
+                    manager.GetOrRegister("churn", _ => { });
+                    manager.GetByName("churn");
+                    manager.IsRegistered("churn");
+                }
+            });
+
+            await Task.WhenAll(churn, lookUps).WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        [Fact]
         public void GetOrRegister_ConfiguresAgainOnlyWithForce_RefusesADisabledLinkForAnUnknownName_AndUnregisterAllEmptiesIt()
         {
             var manager = ApiClientManager.Instance;
