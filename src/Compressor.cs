@@ -20,16 +20,16 @@ namespace RaldaNo.WebApiDataProviderClient
         {
             var compressed = this.CreateCompressionStream(destination);
             // The wrapper must be disposed to write its final compressed bytes, and the
-            // continuation does this after copying ends.
+            // continuation does this after copying ends, then passes on how the copy ended.
             return source.CopyToAsync(compressed)
-                         .ContinueWith(task => compressed.Dispose());
+                         .ContinueWith(task => { compressed.Dispose(); return task; }).Unwrap();
         }
 
         public virtual Task Decompress(Stream source, Stream destination)
         {
             var decompressed = this.CreateDecompressionStream(source);
             return decompressed.CopyToAsync(destination)
-                               .ContinueWith(task => decompressed.Dispose());
+                               .ContinueWith(task => { decompressed.Dispose(); return task; }).Unwrap();
         }
     }
 }

@@ -7,6 +7,7 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
     using System.IO;
+    using System.IO.Compression;
     using System.Net.Http;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Http;
@@ -80,6 +81,15 @@ namespace RaldaNo.WebApiDataProviderClient.Tests
             await compressor.Decompress(compressed, decompressed);
 
             Assert.Equal(original, decompressed.ToArray());
+        }
+
+        [Fact]
+        public async Task Compressor_PassesOnAFailedCopy()
+        {
+            var corrupt = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+
+            await Assert.ThrowsAsync<InvalidDataException>(() => new GZipCompressor().Decompress(new MemoryStream(corrupt), new MemoryStream()));
+            await Assert.ThrowsAsync<InvalidDataException>(() => new DeflateCompressor().Compress(new GZipStream(new MemoryStream(corrupt), CompressionMode.Decompress), new MemoryStream()));
         }
 
         [Fact]
