@@ -41,7 +41,7 @@ namespace RaldaNo.WebApiDataProviderClient.Authentication
         public async Task<string> RequestToken(HttpClient client, CancellationToken cancellationToken)
         {
             //call this endpoint, given user name and pass get the new API Key
-            var authResponse = await client.PostAsync(m_Settings.PathAndQuery,
+            using var authResponse = await client.PostAsync(m_Settings.PathAndQuery,
                 new StringContent(JsonConvert.SerializeObject(m_UserCredentials), Encoding.UTF8,
                     "application/json"), cancellationToken).ConfigureAwait(false);
 

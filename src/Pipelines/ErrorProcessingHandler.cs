@@ -161,6 +161,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                     throwException = new WebException(message);
                     throwException.Data["ExceptionType"] = exceptionType;
                 }
+                response?.Dispose();
                 throw throwException;
             }
 
