@@ -100,9 +100,9 @@ namespace RaldaNo.WebApiDataProviderClient
 					if (!string.IsNullOrEmpty(ServiceUrl))
 						httpClient.BaseAddress = new Uri(ServiceUrl);
 					RefreshDefaultAcceptHeader(httpClient);
-					foreach (KeyValuePair<string, string> dp in DefaultHeaders)
+					foreach (KeyValuePair<string, string> header in DefaultHeaders)
 					{
-						httpClient.DefaultRequestHeaders.TryAddWithoutValidation(dp.Key, dp.Value);
+						httpClient.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
 					}
 
 					SetUpServicePoint(httpClient.BaseAddress, m_MaxConcurrentRequests);
@@ -150,7 +150,7 @@ namespace RaldaNo.WebApiDataProviderClient
 		#region IDispose
 
 		// To detect redundant calls  
-		private bool m_IdDisposed;
+		private bool m_IsDisposed;
 
 		/// <summary>
 		/// Disposes the HttpClient even when it came from the caller, so a shared client must not
@@ -159,7 +159,7 @@ namespace RaldaNo.WebApiDataProviderClient
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
-			if (m_IdDisposed)
+			if (m_IsDisposed)
 				return;
 			m_Log.DebugFormat("Disposing ApiClientDataProvider: {0} ...", ServiceUrl);
 			if (disposing)
@@ -169,7 +169,7 @@ namespace RaldaNo.WebApiDataProviderClient
 				DataFormatters?.Clear();
 			}
 
-			m_IdDisposed = true;
+			m_IsDisposed = true;
 		}
 
 		// This code added to correctly implement the disposable pattern.  
@@ -259,9 +259,9 @@ namespace RaldaNo.WebApiDataProviderClient
 			}
 			else
 			{
-				foreach (MediaTypeHeaderValue dp in DataFormatter.SupportedMediaTypes)
+				foreach (MediaTypeHeaderValue mediaType in DataFormatter.SupportedMediaTypes)
 				{
-					httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(dp.MediaType));
+					httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(mediaType.MediaType));
 				}
 			}
 		}
@@ -298,21 +298,21 @@ namespace RaldaNo.WebApiDataProviderClient
 			Dictionary<string, string> newHeaders = new Dictionary<string, string>();
 			lock (m_InstanceLocker)
 			{
-				foreach (KeyValuePair<string, string> dp in headers)
+				foreach (KeyValuePair<string, string> header in headers)
 				{
-					if (!string.IsNullOrEmpty(dp.Key) && !string.IsNullOrEmpty(dp.Value) && !dp.Key.Equals("Accept", StringComparison.CurrentCultureIgnoreCase))
+					if (!string.IsNullOrEmpty(header.Key) && !string.IsNullOrEmpty(header.Value) && !header.Key.Equals("Accept", StringComparison.CurrentCultureIgnoreCase))
 					{
 						// New keys are queued and added after the loop, so the rebuild below runs
 						// only from entries that already existed and new ones are added once.
-						if (!DefaultHeaders.ContainsKey(dp.Key))
+						if (!DefaultHeaders.ContainsKey(header.Key))
 						{
-							newHeaders[dp.Key] = dp.Value;
+							newHeaders[header.Key] = header.Value;
 							continue;
 						}
-						if (!string.Equals(DefaultHeaders[dp.Key], dp.Value))
+						if (!string.Equals(DefaultHeaders[header.Key], header.Value))
 						{
 							anyResetRequired = true;
-							DefaultHeaders[dp.Key] = dp.Value;
+							DefaultHeaders[header.Key] = header.Value;
 							continue;
 						}
 					}
@@ -324,16 +324,16 @@ namespace RaldaNo.WebApiDataProviderClient
 				if (anyResetRequired && m_HttpClient != null)
 				{
 					HttpClient.DefaultRequestHeaders.Clear();
-					foreach (KeyValuePair<string, string> dp in DefaultHeaders)
+					foreach (KeyValuePair<string, string> header in DefaultHeaders)
 					{
-						m_HttpClient.DefaultRequestHeaders.TryAddWithoutValidation(dp.Key, dp.Value);
+						m_HttpClient.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
 					}
 					RefreshDefaultAcceptHeader();
 				}
-				foreach (KeyValuePair<string, string> dp in newHeaders)
+				foreach (KeyValuePair<string, string> header in newHeaders)
 				{
-					DefaultHeaders.Add(dp.Key, dp.Value);
-					m_HttpClient?.DefaultRequestHeaders.TryAddWithoutValidation(dp.Key, dp.Value);
+					DefaultHeaders.Add(header.Key, header.Value);
+					m_HttpClient?.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
 				}
 			}
 
