@@ -46,7 +46,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
                 // Content that is already ObjectContent<ExceptionData>, built in-process, supplies
                 // its value directly. Anything else is deserialized from the body.
-                var exception = (content as ObjectContent<ExceptionData>)?.Value as ExceptionData ??
+                var exceptionData = (content as ObjectContent<ExceptionData>)?.Value as ExceptionData ??
                              (formatters != null && formatters.Length > 0 ?
                                  await content.ReadAsAsync<ExceptionData>(formatters, cancellationToken).ConfigureAwait(false) :
                                  await content.ReadAsAsync<ExceptionData>(cancellationToken).ConfigureAwait(false));
@@ -54,11 +54,11 @@ namespace RaldaNo.WebApiDataProviderClient
                 // Maps Status to a typed exception. For example, 404 gives NotFoundException with
                 // the body's message. A 500, or a body that deserializes to null, falls to the
                 // default arm, which includes the raw body text in the message.
-                return exception?.Status switch 
+                return exceptionData?.Status switch 
                 { 
-                    (int) HttpStatusCode.BadRequest => new BadRequestException(exception.Message),
-                    (int) HttpStatusCode.Unauthorized => new UnauthorizedException(exception.Message),
-                    (int)HttpStatusCode.NotFound => new NotFoundException(exception.Message),
+                    (int) HttpStatusCode.BadRequest => new BadRequestException(exceptionData.Message),
+                    (int) HttpStatusCode.Unauthorized => new UnauthorizedException(exceptionData.Message),
+                    (int)HttpStatusCode.NotFound => new NotFoundException(exceptionData.Message),
                     _ => new Exception("Unexpected exception: " + await content.ReadAsStringAsync().ConfigureAwait(false)),
                 };
             }

@@ -20,19 +20,19 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
             return Task<HttpResponseMessage>.Factory.StartNew(() =>
             {
                 // copying the content into
-                var cntntStream = new MemoryStream();
+                var contentStream = new MemoryStream();
                 // Requires request content whose stream is seekable. A null Content throws
                 // NullReferenceException, and a non-seekable stream makes the Position reset throw
                 // NotSupportedException.
                 var stream = request.Content.ReadAsStreamAsync().Result;
                 stream.Position = 0;
-                stream.CopyTo(cntntStream);
+                stream.CopyTo(contentStream);
                 // Rewound so the response content is read from the start of the copy.
-                cntntStream.Position = 0;
+                contentStream.Position = 0;
 
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {
-                    Content = new StreamContent(cntntStream),
+                    Content = new StreamContent(contentStream),
                 };
             }, cancellationToken);
         }

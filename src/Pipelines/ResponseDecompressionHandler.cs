@@ -43,9 +43,9 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
             // Accept-Encoding is replaced, not merged, so it lists exactly the registered
             // encodings.
             request.Headers.AcceptEncoding.Clear();
-            foreach (var provider in Providers.Keys)
+            foreach (var encodingType in Providers.Keys)
             {
-                request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue(provider));
+                request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue(encodingType));
             }
             var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
             // Only the first Content-Encoding value is checked. An unknown encoding leaves the
