@@ -169,7 +169,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
             // other failure maps to 500.
             if (response == null)
             {
-                status = RetryHandler.IsNetworkError(throwException) ? 503 : 500;
+                status = RetryHandler.IsNetworkError(throwException) ? (int)HttpStatusCode.ServiceUnavailable : (int)HttpStatusCode.InternalServerError;
                 message = throwException?.Message ?? "No Response from server";
             }
 

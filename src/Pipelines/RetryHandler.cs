@@ -58,7 +58,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                     }
 
                     // Retries on 429 also have no limit and wait 1 second each time.
-                    if ((int)response.StatusCode == 429)  //Too many requests
+                    if (response.StatusCode == HttpStatusCode.TooManyRequests)  //Too many requests
                     {
                         // wait a the server needs some relief
                         m_Log.Warn("429 Too many requests. Retry in 1 seconds");
