@@ -854,7 +854,7 @@ namespace RaldaNo.WebApiDataProviderClient
 
 		public bool PostDataSync<T>(string requestUri, T data, CancellationToken cancellationToken = default(CancellationToken))
 		{
-			return Task.Run(async () => await PostDataAsync(requestUri.ToString(), data, cancellationToken).ConfigureAwait(false)).GetAwaiter().GetResult();
+			return Task.Run(async () => await PostDataAsync(requestUri, data, cancellationToken).ConfigureAwait(false)).GetAwaiter().GetResult();
 		}
 
 		// GET Support

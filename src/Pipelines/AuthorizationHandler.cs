@@ -65,7 +65,7 @@ namespace RaldaNo.WebApiDataProviderClient.Pipelines
                     // Only 200 counts as success here, so even another 2xx status throws.
                     if (authResponse.StatusCode != HttpStatusCode.OK)
                     {
-                        var error = $"Cold not get new Token";
+                        var error = "Cold not get new Token";
                         m_Log.ErrorFormat("{0}. {1}", (int)authResponse.StatusCode, error);
 
                         try
